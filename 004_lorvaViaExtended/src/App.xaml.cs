@@ -1,0 +1,12 @@
+using System.Security.Permissions;
+using System.Windows;
+
+namespace _lorvaVia_Extended
+{
+    /// <summary>
+    /// Логика взаимодействия для App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
