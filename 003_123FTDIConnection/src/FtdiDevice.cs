@@ -18,7 +18,7 @@ namespace _123FTDIConnection
         public FtdiDevice(DeviceConnection connection, FTDI.FT_DEVICE_INFO_NODE pDevice) :
             base(connection)
         {
-            Source = DeviceSource.IO;
+            Source = DeviceSource.Ftdi;
             mFTDIDevice = pDevice;
             Description = pDevice.Description;
             SerialNumber = pDevice.SerialNumber;
@@ -40,6 +40,7 @@ namespace _123FTDIConnection
         private int ErrorCounter { get; set; }
 
         private bool UpdateDevicesChanged { get; set; }
+        private bool DoUpdateDevices { get; set; }
         private bool ReadFromDevice { get; set; }
         private System.Timers.Timer DeviceUpdateTimer { get; set; }
 
@@ -47,7 +48,7 @@ namespace _123FTDIConnection
 
         const int mNrCharsBeforeError = 1000;
 
-        public override void StartDiscovering(bool pUpdateConnectionInfo = false)
+        public override void StartDiscovering(bool pUpdateConnectionInfo = false, bool pForce = false)
         {
             Status = FTDI.FT_STATUS.FT_OK;
             Lock = new object();
@@ -87,7 +88,7 @@ namespace _123FTDIConnection
             }
             try
             {
-                foreach (Device d in Devices)
+                foreach (Device d in Devices.Values)
                 {
                     InvokeDeviceUnpluggedEvent(d);
                 }
@@ -144,7 +145,7 @@ namespace _123FTDIConnection
                             {
 
                                 List<Device> lDevicesToRemove = new List<Device>();
-                                foreach (Device lDevice in Devices)
+                                foreach (Device lDevice in Devices.Values)
                                 {
                                     if (lDevice.Type == FTDI.FT_DEVICE.FT_DEVICE_232R.ToString() ||
                                         lDevice.Type == FTDI.FT_DEVICE.FT_DEVICE_2232.ToString())
@@ -158,7 +159,7 @@ namespace _123FTDIConnection
 
                                 foreach (Device lDevice in lDevicesToRemove)
                                 {
-                                    Devices.Remove(lDevice);
+                                    RemoveDevice(lDevice);
                                     InvokeDeviceUnpluggedEvent(lDevice);
                                 }
 
@@ -173,8 +174,7 @@ namespace _123FTDIConnection
                                             if (!DeviceListed(lDevice.SerialNumber))
                                             {
                                                 Device lNewDevice = new FtdiDevice(this, lDevice);
-                                                Devices.Add(lNewDevice);
-                                                InvokeDeviceDiscoveredEvent(lNewDevice);
+                                                OnDiscoverDevice(lNewDevice);
                                             }
                                         }
                                     }
@@ -294,8 +294,8 @@ namespace _123FTDIConnection
 
                     Ftdi.Close();
 
-                    InvokeDeviceDisconnectedEvent(pDevice);
-                    ConnectedDevice = null;
+                    _onDeviceDisconnected = removed;
+                    OnDeviceDisconnected();
 
                     UpdateDevicesChanged = true;
                     DoUpdateDevices = true;
@@ -316,6 +316,11 @@ namespace _123FTDIConnection
                 System.Threading.Thread.Sleep(pWaitMillis);
             }
             return lSuccess;
+        }
+
+        public override bool WriteCommand(string pData)
+        {
+            return Write(pData);
         }
 
         public override bool Write(string pData)
@@ -382,7 +387,7 @@ namespace _123FTDIConnection
                     {
                         ErrorCounter = 0;
                         Device lDevice = ConnectedDevice;
-                        Devices.Remove(ConnectedDevice);
+                        RemoveDevice(ConnectedDevice);
                         Disconnect(ConnectedDevice, false);
                         InvokeDeviceUnpluggedEvent(lDevice);
                         DoUpdateDevices = true;
@@ -448,7 +453,7 @@ namespace _123FTDIConnection
                     Ftdi.Close();
                 }
 
-                if (!Devices.Contains(pDevice))
+                if (!Devices.Values.Contains(pDevice))
                 {
                     return null;
                 }
@@ -524,7 +529,7 @@ namespace _123FTDIConnection
         public override void CyclePort(_zenteRo.Device pDevice)
         {
             Disconnect(pDevice, true);
-            Devices.Remove(pDevice);
+            RemoveDevice(pDevice);
             Status = Ftdi.CyclePort();
         }
 
