@@ -233,176 +233,112 @@ namespace FTD2XX_NET
             }
         }
 
-        public FT_STATUS GetCOMPort(out string ComPortName)
+        /// <summary>
+        /// Runs work on the open device's state under the lock; a closed or unplugged handle
+        /// answers its status without running it.
+        /// </summary>
+        private FT_STATUS WithOpen(Action<DeviceState> work)
         {
             lock (sync)
             {
-                // The stand-in has no virtual COM port driver, so no port name is given.
-                ComPortName = "";
                 DeviceState state;
-                return Open(out state);
+                FT_STATUS status = Open(out state);
+                if (status == FT_STATUS.FT_OK)
+                {
+                    work(state);
+                }
+                return status;
             }
+        }
+
+        public FT_STATUS GetCOMPort(out string ComPortName)
+        {
+            // The stand-in has no virtual COM port driver, so no port name is given.
+            ComPortName = "";
+            return WithOpen(state => { });
         }
 
         public FT_STATUS SetBaudRate(uint BaudRate)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.BaudRate = BaudRate;
-                }
-                return status;
-            }
+            return WithOpen(state => state.BaudRate = BaudRate);
         }
 
         public FT_STATUS SetDataCharacteristics(byte DataBits, byte StopBits, byte Parity)
         {
-            lock (sync)
+            return WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.DataBits = DataBits;
-                    state.StopBits = StopBits;
-                    state.Parity = Parity;
-                }
-                return status;
-            }
+                state.DataBits = DataBits;
+                state.StopBits = StopBits;
+                state.Parity = Parity;
+            });
         }
 
         public FT_STATUS SetTimeouts(uint ReadTimeout, uint WriteTimeout)
         {
-            lock (sync)
+            return WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.ReadTimeout = ReadTimeout;
-                    state.WriteTimeout = WriteTimeout;
-                }
-                return status;
-            }
+                state.ReadTimeout = ReadTimeout;
+                state.WriteTimeout = WriteTimeout;
+            });
         }
 
         public FT_STATUS SetResetPipeRetryCount(uint ResetPipeRetryCount)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.PipeRetryCount = ResetPipeRetryCount;
-                }
-                return status;
-            }
+            return WithOpen(state => state.PipeRetryCount = ResetPipeRetryCount);
         }
 
         public FT_STATUS SetLatency(byte Latency)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.Latency = Latency;
-                }
-                return status;
-            }
+            return WithOpen(state => state.Latency = Latency);
         }
 
         public FT_STATUS GetLatency(ref byte Latency)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    Latency = state.Latency;
-                }
-                return status;
-            }
+            byte latency = Latency;
+            FT_STATUS status = WithOpen(state => latency = state.Latency);
+            Latency = latency;
+            return status;
         }
 
         public FT_STATUS SetDTR(bool Enable)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.DTR = Enable;
-                }
-                return status;
-            }
+            return WithOpen(state => state.DTR = Enable);
         }
 
         public FT_STATUS SetRTS(bool Enable)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.RTS = Enable;
-                }
-                return status;
-            }
+            return WithOpen(state => state.RTS = Enable);
         }
 
         public FT_STATUS SetEventNotification(uint eventmask, EventWaitHandle eventhandle)
         {
-            lock (sync)
+            return WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.EventMask = eventmask;
-                    state.Event = eventhandle;
-                }
-                return status;
-            }
+                state.EventMask = eventmask;
+                state.Event = eventhandle;
+            });
         }
 
         public FT_STATUS GetRxBytesAvailable(ref uint RxQueue)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    RxQueue = (uint)state.Line.Count;
-                }
-                return status;
-            }
+            uint queued = RxQueue;
+            FT_STATUS status = WithOpen(state => queued = (uint)state.Line.Count);
+            RxQueue = queued;
+            return status;
         }
 
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
-            lock (sync)
+            uint read = numBytesRead;
+            FT_STATUS status = WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    int count = Math.Min(Math.Min((int)numBytesToRead, dataBuffer.Length), state.Line.Count);
-                    state.Line.CopyTo(0, dataBuffer, 0, count);
-                    state.Line.RemoveRange(0, count);
-                    numBytesRead = (uint)count;
-                }
-                return status;
-            }
+                int count = Math.Min(Math.Min((int)numBytesToRead, dataBuffer.Length), state.Line.Count);
+                state.Line.CopyTo(0, dataBuffer, 0, count);
+                state.Line.RemoveRange(0, count);
+                read = (uint)count;
+            });
+            numBytesRead = read;
+            return status;
         }
 
         /// <summary>
@@ -411,139 +347,85 @@ namespace FTD2XX_NET
         /// </summary>
         public FT_STATUS Write(byte[] dataBuffer, int numBytesToWrite, ref uint numBytesWritten)
         {
-            lock (sync)
+            uint written = numBytesWritten;
+            FT_STATUS status = WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
+                int count = Math.Min(numBytesToWrite, dataBuffer.Length);
+                for (int i = 0; i < count; i++)
                 {
-                    int count = Math.Min(numBytesToWrite, dataBuffer.Length);
-                    for (int i = 0; i < count; i++)
-                    {
-                        state.Line.Add(dataBuffer[i]);
-                    }
-                    numBytesWritten = (uint)count;
-                    if (count > 0 && state.Event != null && (state.EventMask & FT_EVENTS.FT_EVENT_RXCHAR) != 0)
-                    {
-                        state.Event.Set();
-                    }
+                    state.Line.Add(dataBuffer[i]);
                 }
-                return status;
-            }
+                written = (uint)count;
+                if (count > 0 && state.Event != null && (state.EventMask & FT_EVENTS.FT_EVENT_RXCHAR) != 0)
+                {
+                    state.Event.Set();
+                }
+            });
+            numBytesWritten = written;
+            return status;
         }
 
         public FT_STATUS Purge(uint purgemask)
         {
-            lock (sync)
+            // Written bytes reach the receive side at once, so only that side holds any.
+            return WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                // Written bytes reach the receive side at once, so only that side holds any.
-                if (status == FT_STATUS.FT_OK && (purgemask & FT_PURGE.FT_PURGE_RX) != 0)
+                if ((purgemask & FT_PURGE.FT_PURGE_RX) != 0)
                 {
                     state.Line.Clear();
                 }
-                return status;
-            }
+            });
         }
 
         public FT_STATUS ResetPort()
         {
-            lock (sync)
-            {
-                DeviceState state;
-                return Open(out state);
-            }
+            return WithOpen(state => { });
         }
 
         public FT_STATUS ResetDevice()
         {
-            lock (sync)
-            {
-                DeviceState state;
-                return Open(out state);
-            }
+            return WithOpen(state => { });
         }
 
         public FT_STATUS CyclePort()
         {
-            lock (sync)
-            {
-                DeviceState state;
-                return Open(out state);
-            }
+            return WithOpen(state => { });
         }
 
         public FT_STATUS ReadEEPROMLocation(uint Address, ref ushort EEValue)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    EEValue = state.EEPROM[Address % EEPROM_WORDS];
-                }
-                return status;
-            }
+            ushort value = EEValue;
+            FT_STATUS status = WithOpen(state => value = state.EEPROM[Address % EEPROM_WORDS]);
+            EEValue = value;
+            return status;
         }
 
         public FT_STATUS WriteEEPROMLocation(uint Address, ushort EEValue)
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.EEPROM[Address % EEPROM_WORDS] = EEValue;
-                }
-                return status;
-            }
+            return WithOpen(state => state.EEPROM[Address % EEPROM_WORDS] = EEValue);
         }
 
         public FT_STATUS EraseEEPROM()
         {
-            lock (sync)
-            {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    NewEEPROM().CopyTo(state.EEPROM, 0);
-                }
-                return status;
-            }
+            return WithOpen(state => NewEEPROM().CopyTo(state.EEPROM, 0));
         }
 
         public FT_STATUS ReadFT232REEPROM(FT232R_EEPROM_STRUCTURE ee232r)
         {
-            lock (sync)
+            return WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    ee232r.Manufacturer = state.Manufacturer;
-                    ee232r.Description = Attached().Find(n => n.SerialNumber == openSerial).Description;
-                }
-                return status;
-            }
+                ee232r.Manufacturer = state.Manufacturer;
+                ee232r.Description = Attached().Find(n => n.SerialNumber == openSerial).Description;
+            });
         }
 
         public FT_STATUS WriteFT232REEPROM(FT232R_EEPROM_STRUCTURE ee232r)
         {
-            lock (sync)
+            return WithOpen(state =>
             {
-                DeviceState state;
-                FT_STATUS status = Open(out state);
-                if (status == FT_STATUS.FT_OK)
-                {
-                    state.Manufacturer = ee232r.Manufacturer;
-                    state.Description = ee232r.Description;
-                }
-                return status;
-            }
+                state.Manufacturer = ee232r.Manufacturer;
+                state.Description = ee232r.Description;
+            });
         }
     }
 }
