@@ -134,10 +134,14 @@ namespace Tests
             command.OnDataReceived("V");
             command.OnDataReceived("1\r");
             Assert.Empty(results);
-            command.OnDataReceived("KO\r");
+            command.OnDataReceived("OK\r");
 
             Assert.Equal(new[] { "V1\r" }, written);
             Assert.Equal(new Exception[] { null }, results);
+
+            command.OnStart("V2", results.Add);
+            command.OnDataReceived("V2\rKO\r");
+            Assert.Equal("Device could not process command: V2", results[1].Message);
         }
 
         [Fact]

@@ -156,10 +156,10 @@ namespace _zenteRo
 					return;
 				}
 					
-				// Either marker ends the wait, and both report success here.
+				// Either marker ends the wait; only OK reports success.
 				if (_receivedData.Contains("OK\r")
 			    	|| _receivedData.Contains("KO\r")) {
-					OnReceivedCommandResult(true);
+					OnReceivedCommandResult(_receivedData.Contains("OK\r"), "Device could not process command: " + _command);
 				}
 			}
 		}
