@@ -55,6 +55,10 @@ namespace Tests
             Assert.False(parsed.Hardware_Specific.Invert_RS232_Signals.RXD);
             Assert.Equal("TX&RXLED#", parsed.Hardware_Specific.IO_Controls.C3);
             Assert.Equal("SLEEP#", parsed.Hardware_Specific.IO_Controls.C4);
+
+            var sized = new FT232R(128);
+            Assert.True(sized.ParseEEPROM(image));
+            Assert.Equal(image, sized.DataEEPROM(true));
         }
 
         [Fact]
@@ -91,6 +95,12 @@ namespace Tests
                 d2xx.ReadEEPROMLocation(i, ref word);
                 Assert.Equal(expected[i], word);
             }
+
+            d2xx.WriteEEPROMLocation(0, 0);
+            Assert.Equal(0u, ft.getEEPROMSize(d2xx, 0));
+            ushort vendor = 0;
+            d2xx.ReadEEPROMLocation(1, ref vendor);
+            Assert.Equal(expected[1], vendor);
 
             var missing = new FTDI();
             new FT232R(missing, 9);
@@ -141,6 +151,7 @@ namespace Tests
             Assert.Equal("Maker", copy.USB_String_Descriptors.Manufacturer);
             Assert.Equal("LV000001", copy.USB_String_Descriptors.SerialNumber);
             Assert.Equal("6015", copy.USB_Device_Descriptor.idProduct);
+            Assert.Equal(90u, copy.USB_Config_Descriptor.MaxPower);
             Assert.False(copy.OpenDevice(new FTDI()));
 
             var target = new FT232R();

@@ -118,6 +118,7 @@ namespace FTD2XX_NET
             // DataEEPROM builds.
             EEPROMSize = 128;
             ChecksumLocation = 0x3F;
+            ResetCBUS();
         }
 
         /// <summary>
@@ -412,7 +413,7 @@ namespace FTD2XX_NET
         public override bool ParseEEPROM(ushort[] dataRead)
         {
             // Any exception, such as a short array, ends parsing early. Fields set before it keep
-            // their new values, and the method still returns true.
+            // their new values, and the method returns false.
             try
             {
                 //FT232R Specific Hardware Settings startingi at EEPROM Address 0
@@ -465,7 +466,7 @@ namespace FTD2XX_NET
                 USB_String_Descriptors.SerialNumber = GetStringDescriptor(d, dataRead, ref d);
                 USB_String_Descriptors.SerialNumberPrefix = GetSerialNumberPrefix();
             }
-            catch (Exception) { /* Index was outside the bounds of the array, or something equally silly - just get out */ }
+            catch (Exception) { return false; /* Index was outside the bounds of the array, or something equally silly - just get out */ }
             return true;
         }
 

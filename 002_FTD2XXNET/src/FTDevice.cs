@@ -253,6 +253,7 @@ namespace FTD2XX_NET
             USB_Config_Descriptor.bmAttributes.SelfPowered = ft.USB_Config_Descriptor.bmAttributes.SelfPowered;
             USB_Config_Descriptor.bmAttributes.BusPowered = ft.USB_Config_Descriptor.bmAttributes.BusPowered;
             USB_Config_Descriptor.IOpullDown = ft.USB_Config_Descriptor.IOpullDown;
+            USB_Config_Descriptor.MaxPower = ft.USB_Config_Descriptor.MaxPower;
 
             //string descriptors
             USB_String_Descriptors.Manufacturer = ft.USB_String_Descriptors.Manufacturer;
@@ -435,15 +436,14 @@ namespace FTD2XX_NET
             {
                 switch (deviceID)
                 {
-                    // ID 0 sets INVALID with 0x40 words but uses break rather than return, so it
-                    // continues into the write probe, and those values survive if no probe check
-                    // matches.
+                    // ID 0, also what a failed read leaves, sets INVALID with 0x40 words and skips
+                    // the write probe, which would erase a part that is not blank.
                     case 0:
                         EEPROMType = EEPROM.INVALID;
                         EEPROMSize = 0x40;
                         EEPROMBlank = false;
                         ChecksumLocation = EEPROMSize - 1;
-                        break;
+                        return 0x0;
                     case 0x46:
                         EEPROMType = EEPROM.TYPE_46;
                         EEPROMSize = 0x40;
@@ -546,7 +546,7 @@ namespace FTD2XX_NET
 
             EraseEEPROM(d2xx);
             // No wrap was seen: the part has been erased and 0 is returned, with EEPROMType and
-            // EEPROMSize left as set before, such as INVALID and 0x40 after a type ID of 0.
+            // EEPROMSize left as set before.
             return 0;
         }
         // **************************************************************************
@@ -963,25 +963,25 @@ namespace FTD2XX_NET
             UInt32 serialNumberAddress = (UInt32)(deviceNameStringAddress + deviceName.Length + 1);
 
             // Program USB descriptor EEPROM locations
-            WriteStringDescriptor(d2xx, manufacturer, 7, GetIndexValue(manufacturer, stringOffsetAddress), stringOffsetAddress);
+            byte result = WriteStringDescriptor(d2xx, manufacturer, 7, GetIndexValue(manufacturer, stringOffsetAddress), stringOffsetAddress);
 
             // These writes must keep this order. GetDataToWrite returns a buffer longer than the
             // descriptor and WriteStringDescriptor writes all of it, so each string's trailing
             // zeros overlap the start of the next string and are overwritten only because that
             // string is written afterwards. Example: "FTDI" writes 11 words, 0x0C to 0x16, across
             // the device name starting at 0x11.
-            WriteStringDescriptor(d2xx, deviceName, 8, GetIndexValue(deviceName, deviceNameStringAddress), deviceNameStringAddress);
+            byte nameResult = WriteStringDescriptor(d2xx, deviceName, 8, GetIndexValue(deviceName, deviceNameStringAddress), deviceNameStringAddress);
 
-            WriteStringDescriptor(d2xx, serialNumber, 9, GetIndexValue(serialNumber, serialNumberAddress), serialNumberAddress);
+            byte serialResult = WriteStringDescriptor(d2xx, serialNumber, 9, GetIndexValue(serialNumber, serialNumberAddress), serialNumberAddress);
 
-            // SUCCESS is returned without inspecting the three WriteStringDescriptor results.
-            return SUCCESS;
+            // The first failing WriteStringDescriptor result is returned, else SUCCESS.
+            return result != SUCCESS ? result : (nameResult != SUCCESS ? nameResult : serialResult);
         }
 
         /// <summary>
         /// Writes a pointer word at indexAddress and the descriptor buffer from startValueAddress,
-        /// returning INVALID_HANDLE before any write if the driver is not open; the status of each
-        /// write is not checked.
+        /// returning INVALID_HANDLE before any write if the driver is not open, and
+        /// PROGRAMMING_FAILED if any write fails.
         /// </summary>
         private byte WriteStringDescriptor(
             FTDI d2xx, 
@@ -994,8 +994,10 @@ namespace FTD2XX_NET
             if (!d2xx.IsOpen)
                 return INVALID_HANDLE;
             
+            byte result = SUCCESS;
             // Write LSB value of index to appropriate location
-            d2xx.WriteEEPROMLocation(indexAddress, indexValue);
+            if (d2xx.WriteEEPROMLocation(indexAddress, indexValue) != FTDI.FT_STATUS.FT_OK)
+                result = PROGRAMMING_FAILED;
 
             // Get descriptor value to write to device to specify size and type of data string
             UInt16[] dataToWrite = GetDataToWrite(s);
@@ -1005,9 +1007,10 @@ namespace FTD2XX_NET
             {
                 // Every buffer word is written, including the zero padding past the descriptor's
                 // own length.
-                d2xx.WriteEEPROMLocation(startValueAddress + j, dataToWrite[j]);
+                if (d2xx.WriteEEPROMLocation(startValueAddress + j, dataToWrite[j]) != FTDI.FT_STATUS.FT_OK)
+                    result = PROGRAMMING_FAILED;
             }
-            return SUCCESS;
+            return result;
         }
         // Returns the configuration value of a specific USB descriptor.
         // This value specifies the string data type and the start address of a
