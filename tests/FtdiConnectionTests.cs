@@ -176,7 +176,7 @@ namespace Tests
         public void Discovery_FindsListedDevices_ReportsUnplugged_Stops()
         {
             var unplugged = new List<string>();
-            var connection = Discovering("DISC1:lorvaVia:232R;DISC2:lorvaVia:232R");
+            var connection = Discovering("DISC1:lorvaVia:232R;DISC2:lorvaVia:BM");
             connection.DeviceUnpluggedEvent += d => { lock (unplugged) unplugged.Add(d.SerialNumber); };
             Found(connection, "DISC1");
             Found(connection, "DISC2");
@@ -184,6 +184,10 @@ namespace Tests
             Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "DISC1:lorvaVia:232R");
             Assert.True(WaitFor(() => !connection.Devices.ContainsKey("DISC2")));
             Assert.Equal(new[] { "DISC2" }, unplugged);
+
+            Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "");
+            Assert.True(WaitFor(() => connection.Devices.IsEmpty));
+            Assert.Equal(new[] { "DISC2", "DISC1" }, unplugged);
 
             connection.StopDiscovering();
             Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "DISC1:lorvaVia:232R;DISC3:lorvaVia:232R");
@@ -250,8 +254,12 @@ namespace Tests
             var connection = Discovering("EE1:lorvaVia:232R");
             Device device = Found(connection, "EE1");
 
+            connection.Connect(device);
             connection.WriteEEPROMDevice(device, "Maker", "lorvaVia 2");
+            Assert.Null(connection.ConnectedDevice);
+            connection.Connect(device);
             var eeprom = connection.ReadEEPROMDevice(device);
+            Assert.Null(connection.ConnectedDevice);
 
             Assert.Equal("Maker", eeprom.Manufacturer);
             Assert.Equal("lorvaVia 2", eeprom.Description);

@@ -127,8 +127,7 @@ namespace _123FTDIConnection
                         uint lNumDevs = 0;
                         Status = Ftdi.GetNumberOfDevices(ref lNumDevs);
 
-                        if (lNumDevs > 0 &&
-                            Status == FTDI.FT_STATUS.FT_OK)
+                        if (Status == FTDI.FT_STATUS.FT_OK)
                         {
                             FTDI.FT_DEVICE_INFO_NODE[] lFtdiDevices = new FTDI.FT_DEVICE_INFO_NODE[lNumDevs];
                             try
@@ -148,6 +147,7 @@ namespace _123FTDIConnection
                                 foreach (Device lDevice in Devices.Values)
                                 {
                                     if (lDevice.Type == FTDI.FT_DEVICE.FT_DEVICE_232R.ToString() ||
+                                        lDevice.Type == FTDI.FT_DEVICE.FT_DEVICE_BM.ToString() ||
                                         lDevice.Type == FTDI.FT_DEVICE.FT_DEVICE_2232.ToString())
                                     {
                                         if (!DeviceAvailable(lDevice.SerialNumber, lFtdiDevices))
@@ -309,10 +309,10 @@ namespace _123FTDIConnection
         }
         public override bool WriteMultiChar(string pData, int pWaitMillis)
         {
-            bool lSuccess = false;
+            bool lSuccess = pData.Length > 0;
             foreach (Char lC in pData)
             {
-                lSuccess = Write(lC.ToString());
+                lSuccess &= Write(lC.ToString());
                 System.Threading.Thread.Sleep(pWaitMillis);
             }
             return lSuccess;
@@ -336,7 +336,7 @@ namespace _123FTDIConnection
         public override bool Write(byte[] fBytes, int length)
         {
             uint bytesWritten = 0;
-            Status = Ftdi.Write(fBytes, fBytes.Length,
+            Status = Ftdi.Write(fBytes, length,
                 ref bytesWritten);
             if (Status != FTDI.FT_STATUS.FT_OK)
             {
@@ -362,11 +362,11 @@ namespace _123FTDIConnection
         private void ReadData(object pSender, DoWorkEventArgs pEventArgs)
         {
             uint lBytesAvailable = 0;
-            while (ReadFromDevice)
+            while (ReadFromDevice && pSender == mDataReceivedHandler)
             {
                 mDataReceivedEvent.WaitOne(100, false);
 
-                if (ReadFromDevice == false)
+                if (ReadFromDevice == false || pSender != mDataReceivedHandler)
                 {
                     break;
                 }
@@ -413,7 +413,7 @@ namespace _123FTDIConnection
                 }
             }
 
-            if (mDataReceivedHandler != null)
+            if (pSender == mDataReceivedHandler)
             {
                 mDataReceivedHandler.Dispose();
                 mDataReceivedHandler = null;
@@ -450,7 +450,7 @@ namespace _123FTDIConnection
             {
                 if (ConnectedDevice != null)
                 {
-                    Ftdi.Close();
+                    Disconnect(ConnectedDevice, true);
                 }
 
                 if (!Devices.Values.Contains(pDevice))
@@ -485,7 +485,7 @@ namespace _123FTDIConnection
             {
                 if (ConnectedDevice != null)
                 {
-                    Ftdi.Close();
+                    Disconnect(ConnectedDevice, true);
                 }
 
                 if (pDevice.Type != FTDI.FT_DEVICE.FT_DEVICE_232R.ToString())
@@ -528,9 +528,9 @@ namespace _123FTDIConnection
 
         public override void CyclePort(_zenteRo.Device pDevice)
         {
+            Status = Ftdi.CyclePort();
             Disconnect(pDevice, true);
             RemoveDevice(pDevice);
-            Status = Ftdi.CyclePort();
         }
 
         private static bool DeviceAvailable(string pSerialNumber, IEnumerable<FTDI.FT_DEVICE_INFO_NODE> pDevices)
