@@ -284,8 +284,8 @@ namespace _zenteRo
 
 		public void RemoveDevice(Device device)
 		{
-		    Device removedDevices;
-		    Devices.TryRemove(device.SerialNumber, out removedDevices);
+		    Device removedDevice;
+		    Devices.TryRemove(device.SerialNumber, out removedDevice);
 			RaisePropertyChanged ("Devices");
 		}
 		#endregion
@@ -319,11 +319,9 @@ namespace _zenteRo
 		public void OnDeviceConnected()
 		{
 			_log.Trace("OnDeviceConnected");
-			foreach (var item in Devices) {
-				// With MaxValue as the reference time, every device that is not connected or
-				// connecting is older than the timeout and is removed.
-				RemoveTimedOutDevices(DateTime.MaxValue);
-			}
+			// With MaxValue as the reference time, every device that is not connected or
+			// connecting is older than the timeout and is removed.
+			RemoveTimedOutDevices(DateTime.MaxValue);
 			// Throws if ConnectedDevice has not been set before this call.
 			ConnectedDevice.IsConnecting = false;
 			PlayConnect();
@@ -332,19 +330,19 @@ namespace _zenteRo
 
 		public void RemoveTimedOutDevices(DateTime compareSince)
 		{
-			List<Device> tofRemove = new List<Device>();
+			List<Device> toRemove = new List<Device>();
 			foreach (var item in Devices.Values) {
 				if (!item.IsConnected && !item.IsConnecting) {
 					// The age is measured from the given time; for example, a device seen 3 s
 					// before compareSince with a 2 s timeout is removed.
 					if ((compareSince - item.LastSeenTime).TotalSeconds > RemoveTimeoutDevices) {
-						tofRemove.Add (item);
+						toRemove.Add (item);
 					}
 				}
 			}
 			// Removal happens in a second pass so the dictionary is not changed while it is being
 			// enumerated.
-			foreach (var item in tofRemove) {
+			foreach (var item in toRemove) {
 				_log.Trace ("RemoveTimedOutDevices: #" + item.SerialNumber);
 				RemoveDevice (item);
 			}
@@ -360,7 +358,6 @@ namespace _zenteRo
 				ConnectedDevice = null;
 				lastConnectedDevice.IsConnected = false;
 				lastConnectedDevice.IsConnecting = false;
-				ConnectedDevice = null;
 				InvokeDeviceDisconnectedEvent(lastConnectedDevice);
 				// The disconnect callback runs once and then is dropped, so a later disconnect
 				// will not call it again.

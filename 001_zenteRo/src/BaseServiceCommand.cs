@@ -51,8 +51,7 @@ namespace _zenteRo
 			if (!char.IsDigit(intValue))
 				throw new Exception("Invalid char digit: " + intValue);
 
-			int intAsInt = (int)intValue;
-			return intAsInt.ToString("X2");
+			return ((int)intValue).ToString("X2");
 		}
 
 		/// <summary>
