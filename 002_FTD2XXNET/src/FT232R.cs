@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using FTD2XX_NET;
 using System.Xml.Serialization;
 
 namespace FTD2XX_NET
@@ -50,9 +49,8 @@ namespace FTD2XX_NET
         /// </summary>
         private const ushort INVERT_TXD = 0x0100;       //Invert TXD
         /// <summary>
-        /// Each inversion flag is one bit of the high byte of word 5. DataEEPROM builds the same
-        /// masks as 1 &lt;&lt; (8 + n): RXD is n = 1, giving 0x0200, and RI is n = 7, giving
-        /// 0x8000.
+        /// Each inversion flag is one bit of the high byte of word 5, which ParseEEPROM tests and
+        /// DataEEPROM sets with these masks.
         /// </summary>
         private const ushort INVERT_RXD = 0x0200;       //Invert RXD
         private const ushort INVERT_RTS = 0x0400;       //Invert RTS
@@ -176,7 +174,7 @@ namespace FTD2XX_NET
         /// <summary>
         /// String Descriptor Length of 0x30 (48) for this device
         /// Means 23-Element Array of data (2-Bytes each) For Strings
-        /// 10 Poossible Descriptors of 46 Bytes
+        /// 10 Possible Descriptors of 46 Bytes
         ///  2 Bytes Descriptor (Length and Type)
         ///  2 Bytes per Letter 
         /// 23 Letters
@@ -243,7 +241,7 @@ namespace FTD2XX_NET
         {
             // Entries sharing a code are ordered so that the "#" spelling comes first and wins
             // when SearchIndexCBUS decodes.
-            CBUS_SIGNALS.Add(new CBUS(00, CS_TXDEN)); ;        //0
+            CBUS_SIGNALS.Add(new CBUS(00, CS_TXDEN));          //0
             CBUS_SIGNALS.Add(new CBUS(01, CS_PWREN));          //1
             CBUS_SIGNALS.Add(new CBUS(01, CS_PWRENF));         //1
             CBUS_SIGNALS.Add(new CBUS(02, CS_RXLED));          //2
@@ -416,7 +414,7 @@ namespace FTD2XX_NET
             // their new values, and the method returns false.
             try
             {
-                //FT232R Specific Hardware Settings startingi at EEPROM Address 0
+                //FT232R Specific Hardware Settings starting at EEPROM Address 0
                 Hardware_Specific.HighIO = ((dataRead[0] & HIGH_CURRENT_IO) == HIGH_CURRENT_IO);
                 Hardware_Specific.D2XX = ((dataRead[0] & LOAD_D2XX_DRIVER) == LOAD_D2XX_DRIVER);
                 Hardware_Specific.ExternalOscillator = ((dataRead[0] & EXTERNAL_OSCILLATOR) == EXTERNAL_OSCILLATOR);
@@ -427,7 +425,7 @@ namespace FTD2XX_NET
                 USB_Device_Descriptor.idProduct = dataRead[2].ToString("X4");
                 USB_Device_Descriptor.VID_PID = 2;
                 if ((dataRead[1] == 0x0403) && (dataRead[2] == 0x6001)) { USB_Device_Descriptor.VID_PID = 0; }
-                else if (dataRead[1] == (ushort)0x0403) { USB_Device_Descriptor.VID_PID = 1; }
+                else if (dataRead[1] == 0x0403) { USB_Device_Descriptor.VID_PID = 1; }
 
                 GetUSBConfig(dataRead[4]);
                 // Word 5 also carries the inversion bits read below, so GetDeviceControl and these
@@ -453,10 +451,6 @@ namespace FTD2XX_NET
                 // C4 uses the whole of word 11, not a nibble.
                 Hardware_Specific.IO_Controls.C4 = SearchIndexCBUS(dataRead[11]);
 
-                USB_Device_Descriptor.VID_PID = 2;
-                if ((dataRead[1] == 0x0403) && (dataRead[2] == 0x6001)) { USB_Device_Descriptor.VID_PID = 0; }
-                else if (dataRead[1] == (ushort)0x0403) { USB_Device_Descriptor.VID_PID = 1; }
-
                 int d = 0;
                 // Strings are read in sequence starting at word 12. Each call returns, through d,
                 // the position where the next string starts, so this order must match the write
@@ -481,18 +475,16 @@ namespace FTD2XX_NET
 
 
             //FT232R Specific Hardware Settings starting at EEPROM Address 0
-            ushort eeHardware = (ushort)0x4000;
+            ushort eeHardware = 0x4000;
             if (Hardware_Specific.HighIO) { eeHardware |= HIGH_CURRENT_IO; }
             if (Hardware_Specific.D2XX) { eeHardware |= LOAD_D2XX_DRIVER; }
             //FT232R/FT234XD External Oscillator always grounded
-            ushort eeFT232R = (ushort)(eeHardware & 0xFFFD); //Clears Any External Register Set
-
-            data[0] = eeFT232R;
+            data[0] = (ushort)(eeHardware & 0xFFFD); //Clears Any External Register Set
             // int.Parse throws on text that is not hex, and nothing here catches it. The ushort
             // cast keeps only the low 16 bits.
             data[1] = (ushort)int.Parse(USB_Device_Descriptor.idVendor, System.Globalization.NumberStyles.HexNumber);
             data[2] = (ushort)int.Parse(USB_Device_Descriptor.idProduct, System.Globalization.NumberStyles.HexNumber);
-            data[3] = (ushort)0x0600;
+            data[3] = 0x0600;
 
             SetUSBConfig(ref data[4]);
 
@@ -501,17 +493,14 @@ namespace FTD2XX_NET
             // each flag only adds a bit. For example, TXD and RI add 0x0100 | 0x8000 = 0x8100.
             SetDeviceControl(ref eeDeviceCtl);
 
-            int eeTxD = 8 + 0, eeRxD = 8 + 1, eeRTS = 8 + 2, eeCTS = 8 + 3,
-                eeDTR = 8 + 4, eeDSR = 8 + 5, eeDCD = 8 + 6, eeRI = 8 + 7;
-
-            if (Hardware_Specific.Invert_RS232_Signals.TXD) { eeDeviceCtl |= (ushort)(1 << eeTxD); }
-            if (Hardware_Specific.Invert_RS232_Signals.RXD) { eeDeviceCtl |= (ushort)(1 << eeRxD); }
-            if (Hardware_Specific.Invert_RS232_Signals.RTS) { eeDeviceCtl |= (ushort)(1 << eeRTS); }
-            if (Hardware_Specific.Invert_RS232_Signals.CTS) { eeDeviceCtl |= (ushort)(1 << eeCTS); }
-            if (Hardware_Specific.Invert_RS232_Signals.DTR) { eeDeviceCtl |= (ushort)(1 << eeDTR); }
-            if (Hardware_Specific.Invert_RS232_Signals.DSR) { eeDeviceCtl |= (ushort)(1 << eeDSR); }
-            if (Hardware_Specific.Invert_RS232_Signals.DCD) { eeDeviceCtl |= (ushort)(1 << eeDCD); }
-            if (Hardware_Specific.Invert_RS232_Signals.RI) { eeDeviceCtl |= (ushort)(1 << eeRI); }
+            if (Hardware_Specific.Invert_RS232_Signals.TXD) { eeDeviceCtl |= INVERT_TXD; }
+            if (Hardware_Specific.Invert_RS232_Signals.RXD) { eeDeviceCtl |= INVERT_RXD; }
+            if (Hardware_Specific.Invert_RS232_Signals.RTS) { eeDeviceCtl |= INVERT_RTS; }
+            if (Hardware_Specific.Invert_RS232_Signals.CTS) { eeDeviceCtl |= INVERT_CTS; }
+            if (Hardware_Specific.Invert_RS232_Signals.DTR) { eeDeviceCtl |= INVERT_DTR; }
+            if (Hardware_Specific.Invert_RS232_Signals.DSR) { eeDeviceCtl |= INVERT_DSR; }
+            if (Hardware_Specific.Invert_RS232_Signals.DCD) { eeDeviceCtl |= INVERT_DCD; }
+            if (Hardware_Specific.Invert_RS232_Signals.RI) { eeDeviceCtl |= INVERT_RI; }
 
             data[5] = eeDeviceCtl;
 
@@ -527,9 +516,9 @@ namespace FTD2XX_NET
 
                 // This catch only matters if the array has fewer than 12 words. Lookups themselves
                 // fall back to 0 instead of throwing.
-                data[11] = (ushort)(SearchTitleCBUS(Hardware_Specific.IO_Controls.C4));
+                data[11] = (ushort)SearchTitleCBUS(Hardware_Specific.IO_Controls.C4);
             }
-            catch { /* Something went worng with the IO Controls, like not enough in the Array? */}
+            catch { /* Something went wrong with the IO Controls, like not enough in the Array? */}
 
             /// <summary>
             /// Data 0x0C Onward:
@@ -573,13 +562,13 @@ namespace FTD2XX_NET
 
             //Single reads only
             byte currentLatencyTimer = 0; //store
-            // Return codes: 1 if the connection is closed, 7 if the vendor or product word is 0, 5
-            // if the memory write fails, and 0 on success.
-            if (!d2xx.IsOpen) { return 1; } //Device Disappeared, quick kick out
-            if ((eeData[1] == 0) || (eeData[2] == 0)) { return 7; } //Need to at least have an identifier written
+            // Return codes: INVALID_HANDLE if the connection is closed, INVALID_DATA if the vendor
+            // or product word is 0, PROGRAMMING_FAILED if the memory write fails, else SUCCESS.
+            if (!d2xx.IsOpen) { return INVALID_HANDLE; } //Device Disappeared, quick kick out
+            if ((eeData[1] == 0) || (eeData[2] == 0)) { return INVALID_DATA; } //Need to at least have an identifier written
             
             d2xx.GetLatency(ref currentLatencyTimer);
-            d2xx.SetLatency((byte)119);
+            d2xx.SetLatency(119);
 
             // The EEPROMSize passed here matches the length of eeData, since DataEEPROM allocated
             // the array with it.
@@ -588,9 +577,9 @@ namespace FTD2XX_NET
             d2xx.SetLatency(currentLatencyTimer);
 
             if (!eeResult)
-            { return 5; }
+            { return PROGRAMMING_FAILED; }
 
-            return 0;
+            return SUCCESS;
         }
     }
 }

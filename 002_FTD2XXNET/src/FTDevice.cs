@@ -11,7 +11,6 @@
  */
 using System;
 using System.Text;
-using System.Runtime;
 using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
@@ -277,7 +276,7 @@ namespace FTD2XX_NET
             // A template of another chip type is refused before any field changes, so a false
             // return leaves this object untouched.
             if (ft.Chip_Details.Type != Chip_Details.Type)
-                return false;   //inconsitant templating
+                return false;   //inconsistent templating
 
             //Apply only some elements from the template device
             {
@@ -426,12 +425,11 @@ namespace FTD2XX_NET
             UInt16 dataRead = 0;
             UInt16 deviceID = 0;
             FTDI.FT_STATUS FT_Result;
-            UInt32 location32 = location;
             UInt16[] testRead = new UInt16[3] { 0, 0, 0 };
             
             // The word at the given address is taken as a type ID; 0xFFFF is treated as an erased
             // part and goes to the write probe below.
-            FT_Result = d2xx.ReadEEPROMLocation(location32, ref deviceID);
+            FT_Result = d2xx.ReadEEPROMLocation(location, ref deviceID);
             if (deviceID != 0xFFFF)
             {
                 switch (deviceID)
@@ -477,9 +475,8 @@ namespace FTD2XX_NET
                         return 0x0;
                 }
             }
-            UInt32 A0_address = 0xc0;
-            FT_Result = d2xx.WriteEEPROMLocation(A0_address, testValue);
-            d2xx.ReadEEPROMLocation(0xc0, ref testRead[0]);
+            FT_Result = d2xx.WriteEEPROMLocation(0xC0, testValue);
+            d2xx.ReadEEPROMLocation(0xC0, ref testRead[0]);
             d2xx.ReadEEPROMLocation(0x40, ref testRead[1]);
             d2xx.ReadEEPROMLocation(0, ref testRead[2]);
              
@@ -497,13 +494,12 @@ namespace FTD2XX_NET
 
             {
                 //Check if 0x40 is type
-                UInt32 check_address = 0;
                 // The checks rely on addresses wrapping at the part's size, so the word written at
                 // 0xC0 reappears at 0xC0 mod size: at 0 for 0x40 words, at 0x40 for 0x80 words and
                 // at 0xC0 for 0x100 words. The smallest size must be checked first, because on a
                 // 0x40-word part address 0x40 also wraps to 0 and would show the value too.
-                FT_Result = d2xx.ReadEEPROMLocation(check_address, ref dataRead);
-                if ((FT_Result == 0) && (dataRead == 0xC0))
+                FT_Result = d2xx.ReadEEPROMLocation(0, ref dataRead);
+                if ((FT_Result == FTDI.FT_STATUS.FT_OK) && (dataRead == testValue))
                 {
                     // Each match erases the part so the test word does not remain in the EEPROM.
                     EraseEEPROM(d2xx);
@@ -516,9 +512,8 @@ namespace FTD2XX_NET
 
             {
                 //Check if 0x80 is type
-                UInt32 check_address = 0x40;
-                FT_Result = d2xx.ReadEEPROMLocation(check_address, ref dataRead);
-                if ((FT_Result == 0) && (dataRead == 0xC0))
+                FT_Result = d2xx.ReadEEPROMLocation(0x40, ref dataRead);
+                if ((FT_Result == FTDI.FT_STATUS.FT_OK) && (dataRead == testValue))
                 {
                     EraseEEPROM(d2xx);
                     EEPROMType = EEPROM.TYPE_56;
@@ -530,9 +525,8 @@ namespace FTD2XX_NET
 
             {
                 //Check if 0x100 is type
-                UInt32 check_address = 0xC0;
-                FT_Result = d2xx.ReadEEPROMLocation(check_address, ref dataRead);
-                if ((FT_Result == 0) && (dataRead == 0xC0))
+                FT_Result = d2xx.ReadEEPROMLocation(0xC0, ref dataRead);
+                if ((FT_Result == FTDI.FT_STATUS.FT_OK) && (dataRead == testValue))
                 {
                     EraseEEPROM(d2xx);
                     EEPROMType = EEPROM.TYPE_66;
@@ -810,7 +804,7 @@ namespace FTD2XX_NET
         {
             // This object's hash code is XORed into the time stamp below, so the result depends on
             // the object as well as the clock.
-            uint myHash = (uint)GetHashCode();
+            int myHash = GetHashCode();
             DateTime dt = DateTime.Now;
             String headerNumber = USB_String_Descriptors.SerialNumberPrefix;
             // Only an empty prefix falls back to "FT"; a null prefix concatenates as nothing,
@@ -822,18 +816,15 @@ namespace FTD2XX_NET
             // 12-16, day in 17-21, month in 22-25 and the year's low five bits in 26-30, then XORs
             // in the hash. Resolution is one second, so calls in the same second with the same
             // hash code return the same serial.
-            int numb = System.Convert.ToInt32
-                        ((((((((dt.Year & 0x1F) << 4 |
+            int number = ((((((dt.Year & 0x1F) << 4 |
                                 dt.Month & 0x0F) << 5 |
                                 dt.Day & 0x1F) << 5 |
                                 dt.Hour & 0x1F) << 6 |
                                 dt.Minute & 0x3F) << 6 |
                                 dt.Second & 0x3F) ^
-                                (int)myHash));
+                                myHash;
 
-            String s36 = ConvertToBase(numb, 36);
-
-            return headerNumber + s36;
+            return headerNumber + ConvertToBase(number, 36);
         }
         private string ConvertToBase(int num, int nbase)
         {
@@ -885,8 +876,7 @@ namespace FTD2XX_NET
             // their upper bits in the UInt16 cast, and values above 65535 make Convert.ToUInt16
             // throw. Example: MaxPower 100, bus powered and no wakeup give 0x3280, which
             // GetUSBConfig reads back as 100.
-            UInt16 configuration = (UInt16)((UInt16)(((UInt16)(Convert.ToUInt16(USB_Config_Descriptor.MaxPower) / 2)) << 8) | bmAttributes);
-            dataToWrite = configuration;
+            dataToWrite = (UInt16)((Convert.ToUInt16(USB_Config_Descriptor.MaxPower) / 2) << 8 | bmAttributes);
         }
 
         public void SetDeviceControl(ref UInt16 dataToWrite)
@@ -927,8 +917,7 @@ namespace FTD2XX_NET
                 // The header word follows USB string descriptor form, with type 3 in the high byte
                 // and the length in the low byte, as in 0x030A for "FTDI"; it is written without a
                 // bounds check, so addrs must be a valid index.
-                UInt16 strdescriptor = (UInt16)((totalbytes) | 0x0300);
-                dataToWrite[addrs++] = strdescriptor;
+                dataToWrite[addrs++] = (UInt16)(totalbytes | 0x0300);
 
                 int numberOfChar = (totalbytes - 2) / 2;
                 do
@@ -1031,16 +1020,14 @@ namespace FTD2XX_NET
         // [0x0300 | 10], 'A', 'B', 'C', 'D'
         protected UInt16[] GetDataToWrite(String s)
         {   
-            int k = 0;
             int totalbytes = (s.Length * 2) + 2;
             // The buffer holds totalbytes + 1 words, which is 2n + 3 for n characters, but only n
             // + 1 are filled; the rest stay 0 and are written as well.
             UInt16[] dataToWrite = new UInt16[totalbytes+1];
 
-            //intialize vector to write
+            //initialize vector to write
             char[] c = s.ToCharArray();
-            UInt16 length = (UInt16)(totalbytes | 0x0300);
-            dataToWrite[k++] = length;
+            dataToWrite[0] = (UInt16)(totalbytes | 0x0300);
 
             for (int z = 0; z < c.Length; z++)
                 dataToWrite[z+1] = c[z];
