@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using FTD2XX_NET;
 using _zenteRo;
@@ -173,8 +172,7 @@ namespace _123FTDIConnection
                                         {
                                             if (!DeviceListed(lDevice.SerialNumber))
                                             {
-                                                Device lNewDevice = new FtdiDevice(this, lDevice);
-                                                OnDiscoverDevice(lNewDevice);
+                                                OnDiscoverDevice(new FtdiDevice(this, lDevice));
                                             }
                                         }
                                     }
@@ -182,8 +180,7 @@ namespace _123FTDIConnection
                             }
                             else
                             {
-                                string lMsg = "DeviceConnection.UpdateDevices: Failed to get device list: " + Status;
-                                InvokeDeviceErrorEvent(ConnectedDevice, lMsg);
+                                InvokeDeviceErrorEvent(ConnectedDevice, "DeviceConnection.UpdateDevices: Failed to get device list: " + Status);
                             }
                         }
                     }
@@ -249,8 +246,7 @@ namespace _123FTDIConnection
                     if (pStartReading)
                     {
                         mDataReceivedEvent = new AutoResetEvent(false);
-                        uint mask = FTDI.FT_EVENTS.FT_EVENT_RXCHAR;
-                        Status = Ftdi.SetEventNotification(mask, mDataReceivedEvent);
+                        Status = Ftdi.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, mDataReceivedEvent);
                         if (Status != FTDI.FT_STATUS.FT_OK)
                         {
                             InvokeDeviceErrorEvent(pDevice, "Failed to set event notification: " + Status);
@@ -313,7 +309,7 @@ namespace _123FTDIConnection
             foreach (Char lC in pData)
             {
                 lSuccess &= Write(lC.ToString());
-                System.Threading.Thread.Sleep(pWaitMillis);
+                Thread.Sleep(pWaitMillis);
             }
             return lSuccess;
         }
@@ -403,13 +399,13 @@ namespace _123FTDIConnection
 
                     Status = Ftdi.Read(lBuffer, lBytesAvailable, ref numBytesRead);
 
-                    string sx = "";
+                    string lData = "";
                     foreach (byte lChar in lBuffer)
                     {
-                        sx += (char)lChar;
+                        lData += (char)lChar;
                     }
 
-                    InvokeCharacterReceivedEvent(sx);
+                    InvokeCharacterReceivedEvent(lData);
                 }
             }
 
@@ -426,8 +422,8 @@ namespace _123FTDIConnection
             // discard device data/errors before sending command
             if (ConnectedDevice != null)
             {
-                Ftdi.Purge((uint)FTDI.FT_PURGE.FT_PURGE_RX);
-                Ftdi.Purge((uint)FTDI.FT_PURGE.FT_PURGE_TX);
+                Ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
+                Ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_TX);
             }
         }
 
@@ -526,7 +522,7 @@ namespace _123FTDIConnection
             }
         }
 
-        public override void CyclePort(_zenteRo.Device pDevice)
+        public override void CyclePort(Device pDevice)
         {
             Status = Ftdi.CyclePort();
             Disconnect(pDevice, true);
