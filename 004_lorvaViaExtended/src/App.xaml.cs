@@ -1,4 +1,3 @@
-using System.Security.Permissions;
 using System.Windows;
 
 namespace _lorvaVia_Extended

@@ -25,7 +25,7 @@ namespace _lorvaVia_Extended
         {
             OnValueUpdated(EventArgs.Empty);
         }
-        private void SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             OnValueUpdated(EventArgs.Empty);
         }

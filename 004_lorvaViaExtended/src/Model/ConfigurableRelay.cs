@@ -36,7 +36,7 @@ namespace _lorvaVia_Extended.Model
 
         public Modes Mode
         {
-            get { return (Modes)mode; }
+            get { return mode; }
             set 
             { 
                 mode = value;
