@@ -103,7 +103,6 @@ namespace _zenteRo
 			_receivedCommandEcho = false;
 
 			_receivedData = string.Empty;
-			_currentCommand = string.Empty;
 
 			// The echo is matched against this exact string, so the leading CR added by
 			// ClearInputBuffer must also be part of the echo.
